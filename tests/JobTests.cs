@@ -6,13 +6,13 @@ namespace Tests;
 /// <summary>One test for each job of the program.</summary>
 public class JobTests
 {
-    private const string Spouse = ", HAIGUUSYA_SIMEI, HAIGUUSYA_BIRTHDAY, IPPAN_SEIMEI_NEW_HOKEN_GOUKEI";
-    private const string SpouseValues = ", '山田花子', '1980-05-05', 150000";
+    private const string SpouseAndTotal = ", HAIGUUSYA_SIMEI, HAIGUUSYA_BIRTHDAY, IPPAN_SEIMEI_NEW_HOKEN_GOUKEI";
+    private const string SpouseAndTotalValues = ", '山田花子', '1980-05-05', 150000";
 
     [Fact]
     public void ExportFillsHeaderOnEveryPageAndDetailsPageByPage()
     {
-        string rows = Declaration(2016, Spouse, SpouseValues);
+        string rows = Declaration(2016, SpouseAndTotal, SpouseAndTotalValues);
         for (int no = 1; no <= 5; no++)
             rows += Detail("IPPAN_SEIMEI", no, 10000 + no, newOld: "0");
         foreach (string section in new[] { "KAIGO_IRYOU", "KOJIN_NENKIN", "JISIN", "SYAKAI" })
