@@ -432,7 +432,9 @@ namespace MakeHokenryouKoujyoSinkokuPdf
                         // Header fields are set once, before the page loop. The detail layer is
                         // the only one cleared per page, so header values stay on every page.
                         this.SetHeaderFieldData(CrForm, dt.Rows[0], dtKanri, dtHoujin);
-                        for (int p = 0; p < pageCount; p++)
+                        // The loop stops at the first page whose PrintOut fails, so its error
+                        // code is the one checked below.
+                        for (int p = 0; p < pageCount && ret.Equals(0); p++)
                         {
                             // Clearing the detail layer empties list cells that a previous page
                             // filled. Without it, a page with fewer rows than the one before would

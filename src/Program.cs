@@ -91,9 +91,9 @@ namespace MakeHokenryouKoujyoSinkokuPdf
         /// <returns></returns>
         private static bool CheckCommandArgument(string[] args, ref string app_cd, ref string nendo, ref string syain_code, ref string pdfPath, ref DbConnectionDataModel dbConn)
         {
-            // Needs at least eight arguments: app code, year, employee code, PDF path, server,
-            // database, user and password, in that order; any extra arguments are ignored.
-            if (args.Length < 8)
+            // Needs at least eight non-empty arguments: app code, year, employee code, PDF path,
+            // server, database, user and password, in that order; any extra arguments are ignored.
+            if (args.Length < 8 || Array.IndexOf(args, string.Empty, 0, 8) >= 0)
             {
                 Logger.Write(string.Format("コマンドライン引数を指定してください。args.length={0}", args.Length));
                 return false;
@@ -111,15 +111,14 @@ namespace MakeHokenryouKoujyoSinkokuPdf
 
             int num; // ダミー用
             // The app code and year are only test-parsed here, which is what lets Main call
-            // Int32.Parse on them without throwing. An empty database name or password still
-            // passes this check.
+            // Int32.Parse on them without throwing. An empty password still passes this check.
             if (
                 !Int32.TryParse(app_cd, out num) ||
                 !Int32.TryParse(nendo, out num) ||
                 string.IsNullOrEmpty(syain_code) ||
                 string.IsNullOrEmpty(pdfPath) ||
                 string.IsNullOrEmpty(dbConn.ServerName) ||
-                string.IsNullOrEmpty(dbConn.DbUserName) ||
+                string.IsNullOrEmpty(dbConn.DbName) ||
                 string.IsNullOrEmpty(dbConn.DbUserName))
             {
                 // The employee code is written to the log so a failing batch run can be traced to
