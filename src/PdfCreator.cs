@@ -106,7 +106,7 @@ namespace MakeHokenryouKoujyoSinkokuPdf
             // RECORD_STATUS 1 exists for this year and employee.
             if (dt.Rows.Count == 0) 
             {
-                return 3;
+                return (int)ErrorCode.NOT_EXIST_DATA;
             }
             else
             {
@@ -117,7 +117,7 @@ namespace MakeHokenryouKoujyoSinkokuPdf
                 OutputFileName = CreateOutputFileName(Nendo, SyainCode);
                 if (!Directory.Exists(Path.GetDirectoryName(OutputFileName)))
                 {
-                    return 2;
+                    return (int)ErrorCode.NOT_EXIST_DIRECTORY;
                 }
 
                 // pdf作成
@@ -145,7 +145,7 @@ namespace MakeHokenryouKoujyoSinkokuPdf
                 // pdfファイル登録
                 UpdateFileData(OutputFileName);
 
-                return 0;
+                return (int)ErrorCode.NONE;
             }
         }
 
