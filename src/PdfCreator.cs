@@ -1084,7 +1084,7 @@ namespace MakeHokenryouKoujyoSinkokuPdf
             {
                 file.file_create_date = fInfo.CreationTime;
                 file.file_update_date = fInfo.LastWriteTime;
-                file.size = System.Convert.ToInt64(fInfo.Length);
+                file.size = fInfo.Length;
             }
 
             return file;
