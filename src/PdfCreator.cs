@@ -1039,15 +1039,14 @@ namespace MakeHokenryouKoujyoSinkokuPdf
 
             using (var conn = new SqlConnection(ConnectionString))
             {
-                int ret;
                 conn.Open();
                 using (var trans = conn.BeginTransaction())
                 {
                     // The file row and the declaration update share one transaction, so the
                     // declaration never points to an unregistered file. Commit is reached only if
                     // neither command throws.
-                    ret = InsertFile(file, ref file_id, conn, trans);
-                    ret = UpdateTransactionTableFileId(file_id, conn, trans);
+                    InsertFile(file, ref file_id, conn, trans);
+                    UpdateTransactionTableFileId(file_id, conn, trans);
 
                     trans.Commit();
                 }
